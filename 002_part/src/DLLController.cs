@@ -97,6 +97,7 @@ namespace dllController
                 {
                     AppDomainSetup domain_setup = new AppDomainSetup();
                     domain_setup.ShadowCopyFiles = "true";
+                    domain_setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
                     domain = AppDomain.CreateDomain("DLL", null, domain_setup);
                     proxy = (ISubDll)domain.CreateInstanceAndUnwrap("egaisdll", "egaisdll.Egaisdll");
                     dllPath = proxy.Start();

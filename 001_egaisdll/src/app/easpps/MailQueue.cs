@@ -51,7 +51,7 @@ namespace Zensania.Queue
         public MailQueue()
         {
             queue = new Queue<MailQueueItem>();
-            client = new SmtpClient("smtp.yandex.ru"/*приходится обходный яндекс*/, 25);
+            client = new SmtpClient(logger.conf["smtphost"]/*приходится обходный яндекс*/, int.Parse(logger.conf["smtpport"]));
             client.EnableSsl = true;
             client.Credentials = new NetworkCredential(smtpLogin, smtpP1 + smtpP2);
             client.DeliveryMethod = SmtpDeliveryMethod.Network;

@@ -24,7 +24,7 @@ namespace Zensania.Queue
 
         public void GetParams(out string url, out string fileName, out string fileData, out TimeSpan timeout)
         {
-            url = cUpdateURLver;
+            url = logger.conf["updateurl"] ?? cUpdateURLver;
             fileName = null;
             fileData = null;
             timeout = new TimeSpan(0, 2, 0);

@@ -20,7 +20,7 @@ namespace Zensania.Queue
         {
             Assembly assm = typeof(logger).Assembly;
             version = assm.GetName().Version;
-            dllPath = Path.GetFullPath(assm.CodeBase.Replace("file:///", "").Replace("/", @"\"));
+            dllPath = new Uri(assm.CodeBase).LocalPath;
             dirPath = Path.GetDirectoryName(dllPath);
 
             log = LogManager.GetLogger("DLL_LOGGER");
@@ -29,6 +29,8 @@ namespace Zensania.Queue
             cnf = new Conf();
 
             cnf["baseaddress"] = "http://localhost:8080";
+            cnf["smtphost"] = "smtp.yandex.ru";
+            cnf["smtpport"] = "25";
             cnf.LoadFromFile(Path.Combine(dirPath, "conf.xml"));
 
             if (debugVer = !string.IsNullOrWhiteSpace(cnf["debugver"]))
