@@ -30,6 +30,11 @@ namespace egais.tests
             AppDomain.CurrentDomain.ProcessExit += (s, e) => smtp.Kill();
         }
 
+        // запускает статический конструктор
+        public static void Init()
+        {
+        }
+
         static string FindRoot(string dir)
         {
             return File.Exists(Path.Combine(dir, "egais.slnx")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/')));

@@ -8,6 +8,11 @@ namespace egais.tests
 {
     public class MailTests
     {
+        public MailTests()
+        {
+            Env.Init();
+        }
+
         static string MakeZip()
         {
             string zip = Path.GetTempFileName();

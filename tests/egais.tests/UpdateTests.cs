@@ -16,6 +16,11 @@ namespace egais.tests
 {
     public class UpdateTests
     {
+        public UpdateTests()
+        {
+            Env.Init();
+        }
+
         static string TempDir(string name)
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), name + Guid.NewGuid())).FullName;
