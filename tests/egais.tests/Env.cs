@@ -27,6 +27,7 @@ namespace egais.tests
             Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"\"{Root}/stubs/smtp.py\" 12525 \"{Maildir}\"")
                 { UseShellExecute = false, RedirectStandardOutput = true });
             smtp.StandardOutput.ReadLine();
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => smtp.Kill(); // xunit выгружает домен тестов
             AppDomain.CurrentDomain.ProcessExit += (s, e) => smtp.Kill();
         }
 
