@@ -124,9 +124,13 @@ namespace Stubs
             {
                 return Tuple.Create(404, "Неизвестный запрос " + query);
             }
+            string[] type = (req.ContentType ?? "").Split(new[] { "boundary=" }, StringSplitOptions.None);
+            if (type.Length < 2)
+            {
+                return Tuple.Create(400, "Ожидается multipart/form-data с полем xml_file");
+            }
             string body = new StreamReader(req.InputStream, Encoding.UTF8).ReadToEnd();
-            string boundary = "--" + req.ContentType.Split(new[] { "boundary=" }, StringSplitOptions.None)[1].Trim('"');
-            string part = body.Split(new[] { boundary }, StringSplitOptions.None)
+            string part = body.Split(new[] { "--" + type[1].Trim('"') }, StringSplitOptions.None)
                 .FirstOrDefault(p => Regex.IsMatch(p, "^[^\r]*\r\nContent-Disposition:[^\r]*name=\"?xml_file\"?[;\r]", RegexOptions.Multiline));
             if (part == null)
             {
