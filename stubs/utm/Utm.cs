@@ -45,12 +45,6 @@ namespace Stubs
             }
         }
 
-        public int Repeat
-        {
-            get { return (int)data.Attribute("repeat"); }
-            set { data.SetAttributeValue("repeat", value); }
-        }
-
         public void Dispose()
         {
             foreach (HttpListener l in listeners)
@@ -149,7 +143,7 @@ namespace Stubs
             DateTime last;
             if (lastQuery.TryGetValue(query, out last))
             {
-                int left = (int)Math.Ceiling(Repeat - (DateTime.Now - last).TotalSeconds);
+                int left = (int)Math.Ceiling((int)data.Attribute("repeat") - (DateTime.Now - last).TotalSeconds);
                 if (left > 0)
                 {
                     return Tuple.Create(500, string.Format("<error>Повторите отправку документа через {0} сек</error>", left));
