@@ -44,7 +44,15 @@ namespace dllController
             lock (tmr)
             {
                 dll = new DLLController();
-                dll.Start();
+                try
+                {
+                    dll.Start();
+                }
+                catch
+                {
+                    dll.Dispose();
+                    dll = null;
+                }
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using dllController;
 using Xunit;
@@ -25,6 +26,32 @@ namespace egais.tests
                 dll.Stop();
                 Assert.Throws<AppDomainUnloadedException>(() => domain.FriendlyName);
             }
+        }
+
+        // сервис в своем домене, в папке без egaisdll.dll: сбой старта DLL по таймеру не роняет процесс
+        [Fact]
+        public void FailedDllStartOnServiceTimerIsNotThrown()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "egais-srv-" + Guid.NewGuid())).FullName;
+            foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => Path.GetFileName(f) != "egaisdll.dll"))
+            {
+                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            }
+            AppDomain domain = AppDomain.CreateDomain("srv", null, new AppDomainSetup { ApplicationBase = dir });
+            try
+            {
+                domain.DoCallBack(ServiceTimerTick);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void ServiceTimerTick()
+        {
+            typeof(egaissrv).GetMethod("OnTimerTick", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null });
+            Assert.Null(typeof(egaissrv).GetField("dll", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
     }
 }

@@ -107,11 +107,39 @@ namespace egais.tests
                 xDoc.LoadXml(client.GetStringAsync("http://localhost:18281/update.ver").Result);
             }
             EgaTaskUpdate task = new EgaTaskUpdate(null);
-            typeof(EgaTaskUpdate).GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(task, EgaTaskState.etS1Waiting);
-            typeof(EgaTaskUpdate).GetMethod("S1Callback", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(task, new object[] { true, xDoc });
+            Select(task, xDoc);
             task.Dispose();
             Env.WaitLog("^Task-Update: нет новой версии", 1);
-            Assert.Throws<TimeoutException>(() => Env.WaitLog("^TaskDownload", 0));
+            Assert.Throws<TimeoutException>(() => Env.WaitLog("^TaskDownload.*localhost:18281/", 0));
+        }
+
+        // ответ update.ver пришел задаче обновления
+        static void Select(EgaTaskUpdate task, XmlDocument xDoc)
+        {
+            typeof(EgaTaskUpdate).GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(task, EgaTaskState.etS1Waiting);
+            typeof(EgaTaskUpdate).GetMethod("S1Callback", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(task, new object[] { true, xDoc });
+        }
+
+        [Fact]
+        public void FailedPreFileDownloadEndsUpdateTaskWithError()
+        {
+            string site = TempDir("egais-site-");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update", "egaisdll.dll"), Path.Combine(site, "egaisdll.dll"));
+            File.WriteAllText(Path.Combine(site, "pre.txt"), "pre-file");
+            XmlDocument xDoc = new XmlDocument();
+            // УТМ на 18382 нет, сайт обновлений отвечает 404 на pre-файл из update.ver
+            using (new UtmStub(Path.Combine(Env.Root, "stubs/utm.xml"), "http://localhost:18380/", site, "http://localhost:18381/"))
+            using (HttpClient client = new HttpClient())
+            using (EgaController ctrl = new EgaController("http://localhost:18382"))
+            {
+                xDoc.LoadXml(client.GetStringAsync("http://localhost:18381/update.ver").Result);
+                File.Delete(Path.Combine(site, "pre.txt"));
+                using (EgaTaskUpdate task = new EgaTaskUpdate(ctrl))
+                {
+                    Select(task, xDoc);
+                    Env.WaitLog("^Task-Update: ошибка при загрузке обновлений", 30);
+                }
+            }
         }
     }
 }

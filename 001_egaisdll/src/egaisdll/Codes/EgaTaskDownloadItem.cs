@@ -84,6 +84,10 @@ namespace Zensania.Queue
             if (!success)
             {
                 logger.Log.DebugFormat("TaskDownloadItem: не удалось загрузить обновление в файл {0}", fName);
+                if (null != nextItem)
+                {
+                    nextItem.Start(false);
+                }
                 return;
             }
             logger.Log.InfoFormat("TaskDownloadItem: обновление загружено в файл {0}", fName);
