@@ -32,7 +32,7 @@ namespace egais.tests
         [Fact]
         public void FailedDllStartOnServiceTimerIsNotThrown()
         {
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "egais-srv-" + Guid.NewGuid())).FullName;
+            string dir = UpdateTests.TempDir("egais-srv-");
             foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => Path.GetFileName(f) != "egaisdll.dll"))
             {
                 File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));

@@ -21,7 +21,7 @@ namespace egais.tests
             Env.Init();
         }
 
-        static string TempDir(string name)
+        internal static string TempDir(string name)
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), name + Guid.NewGuid())).FullName;
         }
