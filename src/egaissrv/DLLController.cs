@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using CmQ = System.Collections.Concurrent.ConcurrentQueue<object>;
 using System.IO;
 using Egais.Domens;
 
